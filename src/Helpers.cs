@@ -69,7 +69,7 @@ namespace EduroamConnect
 
         public static string Text(string name)
         {
-            return Encoding.UTF8.GetString(Bytes(name)).TrimStart('\uFEFF');
+            return Encoding.UTF8.GetString(Bytes(name));
         }
     }
 
@@ -79,7 +79,6 @@ namespace EduroamConnect
         public HeaderPanel()
         {
             BackColor = Color.FromArgb(0, 60, 120);
-            DoubleBuffered = true;
         }
 
         protected override void OnPaint(PaintEventArgs e)

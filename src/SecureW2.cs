@@ -78,9 +78,8 @@ namespace EduroamConnect
         private static string Quiet(RegistryKey k)
         {
             string quiet = k.GetValue("QuietUninstallString") as string;
-            if (quiet != null) return quiet;
             string cmd = k.GetValue("UninstallString") as string;
-            if (cmd == null) return null;
+            if (quiet != null || cmd == null) return quiet;
             // Windows Installer entries are silenced with /qn, the others taken as NSIS uninstallers with /S.
             return cmd.IndexOf("msiexec", StringComparison.OrdinalIgnoreCase) >= 0 ? cmd.Replace("/I", "/X") + " /qn" : cmd + " /S";
         }

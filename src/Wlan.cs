@@ -158,12 +158,7 @@ namespace EduroamConnect
         public static string ReasonText(uint reason)
         {
             StringBuilder sb = new StringBuilder(512);
-            try
-            {
-                if (WlanReasonCodeToString(reason, sb.Capacity, sb, IntPtr.Zero) == 0) return sb.ToString();
-            }
-            catch (Exception e) when (e is DllNotFoundException || e is EntryPointNotFoundException) {}
-            return "0x" + reason.ToString("X");
+            return WlanReasonCodeToString(reason, sb.Capacity, sb, IntPtr.Zero) == 0 ? sb.ToString() : "0x" + reason.ToString("X");
         }
 
         private void Clear()

@@ -1,8 +1,6 @@
-/* STAND-IN for the Windows WLAN service (wlanapi.dll), its Wi-Fi adapters and the
-   university's RADIUS server, so that EduroamConnect runs under Mono on Linux.
-   Built with gcc as libwlanapi.so; Mono loads it for DllImport("wlanapi.dll").
-   It exports only the functions that WlanClient imports, with the same structures.
-   It reads the folder that WLANAPI_STUB names, anew at every call:
+/* STAND-IN for the Windows WLAN service (wlanapi.dll), its Wi-Fi adapters and the university's
+   RADIUS server. Built as libwlanapi.so, which Mono loads for DllImport("wlanapi.dll"), it exports
+   the functions that WlanClient imports. It reads the folder that WLANAPI_STUB names at each call:
      interfaces  a GUID and a description a line: the Wi-Fi adapters
      visible     an SSID a line: the networks in range
      accounts    a username, a space and a password a line: what the RADIUS stand-in
@@ -36,7 +34,7 @@ enum { ERROR_INVALID_HANDLE = 6, ERROR_ALREADY_EXISTS = 183, ERROR_SERVICE_NOT_A
 enum { SOURCE_ONEX = 0x4, SOURCE_ACM = 0x8 };
 enum { ACM_SCAN_COMPLETE = 7, ACM_CONNECTION_COMPLETE = 10, ACM_CONNECTION_ATTEMPT_FAIL = 11, ONEX_RESULT_UPDATE = 1 };
 enum { STATE_CONNECTED = 1, STATE_DISCONNECTED = 4, ONEX_AUTH_SUCCESS = 3, ONEX_AUTH_FAILURE = 4 };
-enum { REASON_NOT_VISIBLE = 0x28002, REASON_UNABLE_TO_IDENTIFY_USER = 0x50001, REASON_EAP_FAILURE_RECEIVED = 0x50005 };
+enum { REASON_NOT_VISIBLE = 0x28002, REASON_EAP_FAILURE_RECEIVED = 0x50005 };
 
 #define MAX_LINES 32
 #define MAX_PROFILES 64
@@ -70,7 +68,7 @@ static int read_lines(const char *name, char lines[MAX_LINES][512])
     return n;
 }
 
-/* UTF-16 to a new UTF-8 string. */
+/* UTF-16 (the Basic Multilingual Plane) to a new UTF-8 string. */
 static char *utf8(const WCHAR *w)
 {
     size_t n = 0;
@@ -78,12 +76,9 @@ static char *utf8(const WCHAR *w)
     char *s = malloc(n * 3 + 1), *o = s;
     for (size_t i = 0; i < n; i++) {
         uint32_t c = w[i];
-        if (c >= 0xD800 && c < 0xDC00 && w[i + 1] >= 0xDC00 && w[i + 1] < 0xE000)
-            c = 0x10000 + ((c - 0xD800) << 10) + (w[++i] - 0xDC00);
         if (c < 0x80) *o++ = c;
         else if (c < 0x800) { *o++ = 0xC0 | c >> 6; *o++ = 0x80 | (c & 0x3F); }
-        else if (c < 0x10000) { *o++ = 0xE0 | c >> 12; *o++ = 0x80 | (c >> 6 & 0x3F); *o++ = 0x80 | (c & 0x3F); }
-        else { *o++ = 0xF0 | c >> 18; *o++ = 0x80 | (c >> 12 & 0x3F); *o++ = 0x80 | (c >> 6 & 0x3F); *o++ = 0x80 | (c & 0x3F); }
+        else { *o++ = 0xE0 | c >> 12; *o++ = 0x80 | (c >> 6 & 0x3F); *o++ = 0x80 | (c & 0x3F); }
     }
     *o = 0;
     return s;
@@ -180,7 +175,10 @@ static void *connect_thread(void *arg)
     pthread_mutex_lock(&lock);
     struct profile *p = find_profile(&job->guid, job->profile);
     int has_profile = p != NULL;
-    int has_credentials = p && p->eap && element(p->eap, NULL, "Username", user, sizeof user) && element(p->eap, NULL, "Password", pass, sizeof pass);
+    if (p && p->eap) {
+        element(p->eap, NULL, "Username", user, sizeof user);
+        element(p->eap, NULL, "Password", pass, sizeof pass);
+    }
     if (p) element(p->xml, "<SSID>", "name", ssid, sizeof ssid);
     pthread_mutex_unlock(&lock);
     if (account_count < 0 || !has_profile) { free(job); return NULL; }
@@ -199,13 +197,12 @@ static void *connect_thread(void *arg)
         return NULL;
     }
     int accepted = 0;
-    for (int i = 0; i < account_count && has_credentials; i++) {
+    for (int i = 0; i < account_count && user[0]; i++) {
         char *space = strchr(accounts[i], ' ');
         if (space && (size_t)(space - accounts[i]) == strlen(user) && !strncmp(accounts[i], user, strlen(user)) && !strcmp(space + 1, pass))
             accepted = 1;
     }
-    ONEX_RESULT onex = { accepted ? ONEX_AUTH_SUCCESS : ONEX_AUTH_FAILURE,
-                         accepted ? 0 : has_credentials ? REASON_EAP_FAILURE_RECEIVED : REASON_UNABLE_TO_IDENTIFY_USER, 0 };
+    ONEX_RESULT onex = { accepted ? ONEX_AUTH_SUCCESS : ONEX_AUTH_FAILURE, accepted ? 0 : REASON_EAP_FAILURE_RECEIVED, 0 };
     notify(&job->guid, SOURCE_ONEX, ONEX_RESULT_UPDATE, &onex, sizeof onex);
     if (accepted) {
         pthread_mutex_lock(&lock);
@@ -395,7 +392,6 @@ DWORD WlanReasonCodeToString(DWORD reason, DWORD size, WCHAR *buffer, void *rese
     switch (reason) {
     case 0: strcpy(text, "The operation was successful."); break;
     case REASON_NOT_VISIBLE: strcpy(text, "The network is not visible."); break;
-    case REASON_UNABLE_TO_IDENTIFY_USER: strcpy(text, "No credentials were saved for the network."); break;
     case REASON_EAP_FAILURE_RECEIVED: strcpy(text, "The authentication server sent an EAP failure."); break;
     default: snprintf(text, sizeof text, "Reason code 0x%X.", reason);
     }

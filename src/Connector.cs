@@ -429,8 +429,6 @@ namespace EduroamConnect
             finally
             {
                 Log.Write("sonuc " + result);
-                Kind k = kind;
-                string r = result;
                 try
                 {
                     // The result is sent back asynchronously because the controls belong to the UI
@@ -439,8 +437,8 @@ namespace EduroamConnect
                     BeginInvoke((Action)delegate
                     {
                         SetBusy(false);
-                        SetStatus(r, k);
-                        if (k == Kind.Ok) btnConnect.Text = "Tekrar Bağlan";
+                        SetStatus(result, kind);
+                        if (kind == Kind.Ok) btnConnect.Text = "Tekrar Bağlan";
                     });
                 }
                 catch {}
